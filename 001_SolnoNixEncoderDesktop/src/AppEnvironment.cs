@@ -15,8 +15,10 @@ namespace SolnoNix.Encoder.Desktop;
 /// </summary>
 public static class AppEnvironment
 {
-    public const string Api = "https://api.encoder.example";
-    public const string Identity = "https://identity.encoder.example";
+    // Each address is a setting: its environment variable points it elsewhere, e.g. at the
+    // stand-ins on this machine.
+    public static readonly string Api = Environment.GetEnvironmentVariable("SOLNONIX_API_URL") ?? "https://api.encoder.example";
+    public static readonly string Identity = Environment.GetEnvironmentVariable("SOLNONIX_IDENTITY_URL") ?? "https://identity.encoder.example";
 
     // This generation's own files have no suffix.
     private const string AuthFileSuffix = "";
@@ -24,7 +26,7 @@ public static class AppEnvironment
     public static readonly EncoderEndpoints Endpoints = new(
         Api: Api,
         Identity: Identity,
-        UpdateFeed: "https://download.encoder.example/encoder");
+        UpdateFeed: Environment.GetEnvironmentVariable("SOLNONIX_UPDATE_FEED") ?? "https://download.encoder.example/encoder");
 
     /// <summary>
     /// One folder for everything the encoder keeps on disk, regardless of platform, so support
@@ -78,12 +80,12 @@ public static class AppEnvironment
 
         Core.Settings.LegacyFiles.MigrateIfMissing(
             Path.Combine(AppContext.BaseDirectory, "proofkey"),
-            Paths.ProofKeyFile, secret: false);
+            Paths.ProofKeyFile, keepOriginal: false);
 
         Core.Settings.LegacyFiles.MigrateIfMissing(
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "UserSettings.json"),
-            Paths.SettingsFile, secret: true);
+            Paths.SettingsFile, keepOriginal: true);
     }
 
     /// <summary>

@@ -636,7 +636,7 @@ public sealed partial class MainViewModel : ObservableObject
         ConnectionCheckText = "Checking the connection…";
         try
         {
-            var result = await ConnectionCheck.RunAsync(8, "origin.streaming.example", 1935, default);
+            var result = await ConnectionCheck.RunAsync(8, ConnectionCheck.Host, ConnectionCheck.Port, default);
             ConnectionCheckText = result.Summary;
             ConnectionCheckSeverity = result.Severity;
             // A check that finds the line can't keep up with the chosen rate is

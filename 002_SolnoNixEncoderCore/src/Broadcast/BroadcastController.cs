@@ -56,7 +56,7 @@ public sealed class BroadcastController
     private CrowdBedProvider? _crowdPreviewProvider;
     private NAudio.Wave.SampleProviders.VolumeSampleProvider? _crowdPreviewVol;
     private readonly SessionQualityTracker _quality = new();
-    private ResourceSampler _resources = new();
+    private SystemLoadSampler _resources = new();
     private ServerView _server = new();
     private SpeedWindow _speedWindow = new();
     private readonly NetworkMonitor _network = new();
@@ -323,7 +323,7 @@ public sealed class BroadcastController
         // callbacks from the start onwards are logged.
         _broadcasting = true;
         Changed?.Invoke();
-        _resources = new ResourceSampler();
+        _resources = new SystemLoadSampler();
 
         // Begin replaces the previous broadcast's log file, so each broadcast gets a fresh log.
         _log.Begin(new[]
@@ -497,21 +497,22 @@ public sealed class BroadcastController
 
             var update = _ui.Invoke(() => new PublisherTelemetryUpdate(
                 _settings.Instance,
-                Publisher: "Encoder",
-                UploadBps: string.IsNullOrEmpty(bitrate) || bitrate == "N/A" ? null : StreamStats.ParseKbitsPerSecondToBps(bitrate),
+                Source: "Encoder",
+                BitrateBps: string.IsNullOrEmpty(bitrate) || bitrate == "N/A" ? null : StreamStats.ParseKbitsPerSecondToBps(bitrate),
                 SpeedFactor: speedFactor,
-                RoundTripMs: _network.LastRttMs,
-                CaptureMs: null,
+                RttMs: _network.LastRttMs,
+                PacketLossPercent: null,
                 JitterMs: _network.JitterMs,
-                MicPeakDb: _micPeakDb,
-                OutputPeakDb: _meterPeakDb,
+                MicLevelDb: _micPeakDb,
+                OutputLevelDb: _meterPeakDb,
                 MicGain: _micGain,
                 CrowdGain: _crowdGain,
-                CrowdBed: CrowdBedReportedAs,
-                SnippetActive: _graph?.SnippetPlaybackActive ?? false,
-                Quality: null,
-                At: DateTime.UtcNow,
-                Struggling: struggling is not null,
+                CrowdBedName: CrowdBedReportedAs,
+                IsPlayingSnippet: _graph?.SnippetPlaybackActive ?? false,
+                BroadcastUser: null,
+                TimestampUtc: DateTime.UtcNow,
+                ServerReceivedUtc: default,
+                IsStruggling: struggling is not null,
                 StrugglingReason: struggling));
             await _live.PushTelemetryAsync(update);
         }

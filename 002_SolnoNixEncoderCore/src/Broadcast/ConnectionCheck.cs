@@ -22,11 +22,13 @@ public sealed record ConnectionCheckResult(
 /// </summary>
 public static class ConnectionCheck
 {
-	public const string Host = "origin.streaming.example";
+	/// <summary>The streaming origin; SOLNONIX_ORIGIN_HOST points it elsewhere, e.g. at a stand-in on this machine.</summary>
+	public static readonly string Host = Environment.GetEnvironmentVariable("SOLNONIX_ORIGIN_HOST") ?? "origin.streaming.example";
 	public const int Port = 1935;
 
-	public static async Task<ConnectionCheckResult> RunAsync(int attempts = 8, string host = Host, int port = Port, CancellationToken ct = default)
+	public static async Task<ConnectionCheckResult> RunAsync(int attempts = 8, string? host = null, int port = Port, CancellationToken ct = default)
 	{
+		host ??= Host;
 		var samples = new List<double?>();
 		for (var i = 0; i < attempts; i++)
 		{

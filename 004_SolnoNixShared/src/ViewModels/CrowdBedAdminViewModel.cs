@@ -23,6 +23,13 @@ public class CrowdBedAdminViewModel {
 /// Every field is nullable, so a request can omit any of them. MaxLength checks Name only when it
 /// is non-null.
 /// </summary>
+public class CrowdBedCreateRequest {
+  [Required, MaxLength(100)]
+  public string Name { get; set; } = string.Empty;
+  [Required, MaxLength(200)]
+  public string FileName { get; set; } = string.Empty;
+}
+
 public class CrowdBedUpdateRequest {
   [MaxLength(100)]
   public string? Name { get; set; }
