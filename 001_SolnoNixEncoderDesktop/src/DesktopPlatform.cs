@@ -1,12 +1,13 @@
 /*
  * Chooses one audio, secret-store and browser implementation per operating system and bundles them
  * into an immutable record. Create is the only construction path: Windows and macOS each get their
- * own set of three, and any other OS fails fast with PlatformNotSupportedException instead of
- * getting a partial set.
+ * own set of three, Linux gets the stand-ins from stubs/Platform, and any other OS fails fast with
+ * PlatformNotSupportedException instead of getting a partial set.
  */
 using SolnoNix.Encoder.Core.Platform;
 using SolnoNix.Encoder.Platform.Mac;
 using SolnoNix.Encoder.Platform.Windows;
+using SolnoNix.Stubs.Platform;
 
 namespace SolnoNix.Encoder.Desktop;
 
@@ -34,6 +35,9 @@ public sealed record DesktopPlatform(
 
         if (OperatingSystem.IsMacOS())
             return new DesktopPlatform(new PortAudioPlatform(), new KeychainSecretStore(), new MacBrowserLauncher());
+
+        if (OperatingSystem.IsLinux())
+            return new DesktopPlatform(new StubAudioPlatform(), new StubSecretStore(), new StubBrowserLauncher());
 
         throw new PlatformNotSupportedException("The Broadcast Encoder doesn't support this operating system yet.");
     }

@@ -16,15 +16,14 @@ using SolnoNix.Encoder.Desktop.ViewModels;
 
 namespace SolnoNix.Encoder.Desktop.Views;
 
-public class MainWindow : Window
+public partial class MainWindow : Window
 {
-    public MainWindow()
+    /// <summary>
+    /// Read once by the constructor. The window's data context stays the view model, so the
+    /// labels are bound through the window itself.
+    /// </summary>
+    private void ReadBuildLabels()
     {
-        AvaloniaXamlLoader.Load(this);
-
-        // The window is its own data context, so bindings resolve against VersionLabel and
-        // BuildDateLabel.
-        DataContext = this;
         var assembly = Assembly.GetEntryAssembly();
         if(assembly != null)
         {

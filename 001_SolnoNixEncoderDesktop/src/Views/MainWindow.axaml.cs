@@ -21,6 +21,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        ReadBuildLabels();
         Opened += (_, _) => ViewModel?.Activate();
         Closing += (_, _) => ViewModel?.Shutdown();
     }
