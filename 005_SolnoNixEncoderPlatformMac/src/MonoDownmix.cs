@@ -17,9 +17,7 @@ internal sealed class MonoDownmix
     readonly int _sampleRate;
     readonly AutoChannelSelector? _auto;
     readonly double[] _rms;
-
-    /// <summary>Holds the mono result of the last <see cref="Mix"/>; reused, so handlers must copy it.</summary>
-    public byte[] Mono { get; private set; } = Array.Empty<byte>();
+    byte[] _mono = Array.Empty<byte>();
 
     public MonoDownmix(int channels, int channel, int sampleRate)
     {
@@ -32,13 +30,16 @@ internal sealed class MonoDownmix
         _rms = new double[_channels];
     }
 
-    /// <summary>Mixes whole frames of <paramref name="pcm"/> into <see cref="Mono"/>; returns its byte count.</summary>
-    public int Mix(ReadOnlySpan<byte> pcm)
+    /// <summary>
+    /// Mixes the whole frames of <paramref name="pcm"/> and hands the mono buffer and its byte count
+    /// to <paramref name="deliver"/>. The buffer is reused, so handlers must copy it.
+    /// </summary>
+    public void Mix(ReadOnlySpan<byte> pcm, Action<byte[], int>? deliver)
     {
         var src = MemoryMarshal.Cast<byte, short>(pcm);
         var frames = src.Length / _channels;
-        if (Mono.Length < frames * 2) Mono = new byte[frames * 2];
-        var mono = MemoryMarshal.Cast<byte, short>(Mono.AsSpan());
+        if (_mono.Length < frames * 2) _mono = new byte[frames * 2];
+        var mono = MemoryMarshal.Cast<byte, short>(_mono.AsSpan());
 
         if (_auto is not null && frames > 0)
         {
@@ -62,6 +63,6 @@ internal sealed class MonoDownmix
                 if (_auto?.IsActive(c) ?? true) { sum += src[f * _channels + c]; count++; }
             mono[f] = (short)(sum / Math.Max(1, count));
         }
-        return frames * 2;
+        deliver?.Invoke(_mono, frames * 2);
     }
 }

@@ -84,7 +84,7 @@ public sealed unsafe class PortAudioPlatform : IAudioPlatform
         int OnData(void* input, void* output, nuint frames, void* time, nuint flags, void* user)
         {
             if (input != null)
-                DataAvailable?.Invoke(_mix!.Mono, _mix.Mix(new ReadOnlySpan<byte>(input, (int)frames * _channels * 2)));
+                _mix!.Mix(new ReadOnlySpan<byte>(input, (int)frames * _channels * 2), DataAvailable);
             return 0; // paContinue
         }
 

@@ -61,9 +61,15 @@ public sealed class StubAudioPlatform : IAudioPlatform
             Stop();
             var channels = Devices[deviceId].Channels;
             var reader = _reader = new WaveFileReader(InputWav ?? throw new InvalidOperationException("SOLNONIX_STUB_INPUT_WAV is not set."));
-            var file = reader.WaveFormat.SampleRate == sampleRate
-                ? reader.ToSampleProvider()
-                : new WdlResamplingSampleProvider(reader.ToSampleProvider(), sampleRate);
+            var fmt = reader.WaveFormat;
+            // Files of more than two channels are usually WAVE_FORMAT_EXTENSIBLE, which NAudio only
+            // converts to samples when it is told the (PCM) format plainly.
+            var wave = fmt.Encoding == WaveFormatEncoding.Extensible
+                ? new RawSourceWaveStream(reader, new WaveFormat(fmt.SampleRate, fmt.BitsPerSample, fmt.Channels))
+                : (IWaveProvider)reader;
+            var file = fmt.SampleRate == sampleRate
+                ? wave.ToSampleProvider()
+                : new WdlResamplingSampleProvider(wave.ToSampleProvider(), sampleRate);
             var fileChannels = file.WaveFormat.Channels;
             var mix = new MonoDownmix(channels, channel, sampleRate);
             var samples = Array.Empty<float>();
@@ -82,7 +88,7 @@ public sealed class StubAudioPlatform : IAudioPlatform
                 var pcm = MemoryMarshal.Cast<byte, short>(bytes.AsSpan(0, frames * channels * 2));
                 for (int i = 0; i < pcm.Length; i++)
                     pcm[i] = (short)Math.Clamp(samples[i / channels * fileChannels + i % channels % fileChannels] * 32768f, short.MinValue, short.MaxValue);
-                DataAvailable?.Invoke(mix.Mono, mix.Mix(bytes.AsSpan(0, pcm.Length * 2)));
+                mix.Mix(bytes.AsSpan(0, pcm.Length * 2), DataAvailable);
             });
         }
 
