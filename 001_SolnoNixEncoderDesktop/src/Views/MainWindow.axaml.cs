@@ -20,8 +20,10 @@ public partial class MainWindow : Window
 
     public MainWindow()
     {
-        InitializeComponent();
+        // Read before the XAML is loaded: the labels are plain properties, so their bindings
+        // only see values already set when the window's controls are created.
         ReadBuildLabels();
+        InitializeComponent();
         Opened += (_, _) => ViewModel?.Activate();
         Closing += (_, _) => ViewModel?.Shutdown();
     }
