@@ -251,8 +251,9 @@ public sealed class AuthService
         // kept.
         if (!string.IsNullOrEmpty(result.RefreshToken))
         {
-            // Changed only on the in-memory session; the store is not written here.
+            // The spent token is refused on the next start, so the store gets the new one too.
             session.RefreshToken = result.RefreshToken;
+            _sessions.Store(session);
         }
         return _cachedAccessToken;
     }

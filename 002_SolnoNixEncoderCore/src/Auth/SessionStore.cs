@@ -25,12 +25,17 @@ public class SessionStore
     {
         // Only the identity token, refresh token and claims are kept; the access token is not
         // written, so it has to be obtained again after a restart.
-        var json = JsonSerializer.Serialize(new Session
+        Store(new Session
         {
             IdToken = loginResult.IdentityToken,
             RefreshToken = loginResult.RefreshToken,
             Claims = loginResult.User.Claims.Select(c => new ClaimData(c.Type, c.Value)),
         });
+    }
+
+    public void Store(Session session)
+    {
+        var json = JsonSerializer.Serialize(session);
         Directory.CreateDirectory(Path.GetDirectoryName(_sessionFile)!);
         File.WriteAllText(_sessionFile, _secrets.Protect(json));
     }
