@@ -273,15 +273,15 @@ public sealed class SnippetController
 
     private void OnPlaybackApplied(PlaybackStateUpdate u)
     {
-        // While waiting for the transcode or the switch: once "live" has been seen, any other non-empty item means
-        // someone else switched the stream, so the snippet ends.
+        // While waiting for the transcode or the switch: once "live" has been seen, any non-empty item other than
+        // our clip means someone else switched the stream, so the snippet ends.
         if (_snippetPhase is SnippetPhase.WaitingForTranscode or SnippetPhase.Switching)
         {
             if (u.CurrentItem == "live")
             {
                 _snippetSawLive = true;
             }
-            else if (_snippetSawLive && !string.IsNullOrEmpty(u.CurrentItem))
+            else if (_snippetSawLive && !string.IsNullOrEmpty(u.CurrentItem) && u.CurrentItem != _snippetTargetClip)
             {
                 _ = EndBecauseStreamMovedAsync(u.CurrentItem!);
                 return;
