@@ -1,0 +1,72 @@
+using System.Diagnostics;
+using SolnoNix.Encoder.Core.Broadcast;
+using Xunit;
+
+namespace SolnoNix.Encoder.Tests;
+
+/// <summary>The jobs end to end: the encoder as App joins it, against the stand-in servers.</summary>
+[Collection("stand-ins")]
+public sealed class EncoderJobTests(StandInsFixture standIns)
+{
+    [Fact]
+    public async Task SignInListsInstancesIsRestoredOnTheNextStartAndSignsOut()
+    {
+        var first = standIns.NewEncoder("restore");
+        first.Initialize();
+        await first.LoginAsync();
+        Assert.True(first.Auth.IsLoggedIn);
+        Assert.NotEmpty(first.Live.Instances);
+        first.Shutdown();
+
+        // The next start presents the stored refresh token, which the first run has rotated.
+        var next = standIns.NewEncoder("restore");
+        next.Initialize();
+        Assert.True(next.Auth.IsLoggedIn);
+        Assert.NotNull(await next.Auth.GetAccessTokenAsync());
+
+        await next.LogoutAsync();
+        Assert.False(next.Auth.IsLoggedIn);
+        Assert.False(File.Exists(Path.Combine(standIns.Root, "restore", "session")));
+        Assert.Contains("/connect/endsession", File.ReadAllText(standIns.BrowserLog));
+    }
+
+    [Fact]
+    public async Task BroadcastSendsTheInputToTheOriginAndStopEndsIt()
+    {
+        var encoder = standIns.NewEncoder("broadcast");
+        var status = "";
+        encoder.StatusChanged += text => status = text;
+        encoder.Initialize();
+        await encoder.LoginAsync();
+        encoder.SelectInstance(encoder.Live.Instances[0].Instance);
+        encoder.SelectInputDevice(0);
+        await encoder.BroadcastAsync();
+        Assert.True(encoder.Broadcast.IsBroadcasting, status);
+
+        var clock = Stopwatch.StartNew();
+        FileInfo? recording = null;
+        while (clock.Elapsed < TimeSpan.FromSeconds(20) && !(recording?.Length > 8000))
+        {
+            await Task.Delay(250);
+            recording = Directory.Exists(standIns.Host.RecordingsDirectory)
+                ? new DirectoryInfo(standIns.Host.RecordingsDirectory).GetFiles().FirstOrDefault() : null;
+            recording?.Refresh();
+        }
+        await encoder.StopAsync();
+
+        Assert.True(recording?.Length > 8000, "the origin recorded no audio");
+        Assert.False(encoder.Broadcast.IsBroadcasting);
+        Assert.Contains("Broadcast stopped", File.ReadAllText(Path.Combine(standIns.Root, "broadcast", "logs", BroadcastLog.FileName)));
+    }
+
+    [Fact]
+    public async Task ConnectionCheckReachesTheOriginAndReportsWhenNothingListens()
+    {
+        var reached = await ConnectionCheck.RunAsync(attempts: 2, host: "127.0.0.1", port: standIns.Host.RtmpPort);
+        Assert.Equal("ok", reached.Severity);
+
+        var failed = await ConnectionCheck.RunAsync(attempts: 2, host: "127.0.0.1", port: 9);
+        Assert.Equal("err", failed.Severity);
+        Assert.StartsWith("Couldn't reach the streaming server", failed.Summary);
+    }
+}
