@@ -60,6 +60,34 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
     }
 
     [Fact]
+    public async Task SnippetUploadsAndTheStreamSwitchesToItsHoldingClip()
+    {
+        var encoder = standIns.NewEncoder("snippet");
+        var titles = new List<string>();
+        encoder.Snippet.DisplayChanged += d => titles.Add(d.Title);
+        encoder.Initialize();
+        await encoder.LoginAsync();
+        var instance = encoder.Live.Instances[0].Instance;
+        encoder.SelectInstance(instance);
+        encoder.SelectInputDevice(0);
+        await encoder.Live.StartInstanceAsync();
+        await encoder.Live.SwitchToAsync("live");
+        await encoder.BroadcastAsync();
+        await Task.Delay(1500);
+        encoder.Snippet.StartRecording();
+        await Task.Delay(1500);
+        await encoder.Snippet.StopRecordingAsync();
+
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed < TimeSpan.FromSeconds(20) && !titles.Contains("SWITCHED") && !titles.Contains("SNIPPET ENDED"))
+            await Task.Delay(250);
+        await encoder.StopAsync();
+
+        Assert.Contains("SWITCHED", titles);
+        Assert.Equal("example-bespoke1", encoder.Live.CurrentPlayback?.CurrentItem);
+    }
+
+    [Fact]
     public async Task ConnectionCheckReachesTheOriginAndReportsWhenNothingListens()
     {
         var reached = await ConnectionCheck.RunAsync(attempts: 2, host: "127.0.0.1", port: standIns.Host.RtmpPort);
