@@ -31,6 +31,25 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
     }
 
     [Fact]
+    public async Task CrowdBedsSyncIntoTheCacheAndTheChoiceIsRestoredPerInstanceOnTheNextStart()
+    {
+        var first = standIns.NewEncoder("crowd");
+        IReadOnlyList<Core.Audio.CrowdBedEntry>? synced = null;
+        first.CrowdBedsChanged += beds => synced = beds;
+        first.Initialize();
+        await first.LoginAsync();
+        Assert.NotNull(synced);
+        Assert.NotEmpty(synced);
+        Assert.All(synced, bed => Assert.True(File.Exists(bed.Path), bed.Path));
+        var instance = first.Live.Instances[0].Instance;
+        first.Broadcast.RememberCrowdBed(instance, synced[^1].Key!);
+
+        var next = standIns.NewEncoder("crowd");
+        Assert.Equal(synced[^1].Key, next.Broadcast.SavedCrowdBedFor(instance));
+        Assert.Equal(synced.Select(b => b.Key), next.CrowdBeds.LoadCached().Select(b => b.Key));
+    }
+
+    [Fact]
     public async Task BroadcastSendsTheInputToTheOriginAndStopEndsIt()
     {
         var encoder = standIns.NewEncoder("broadcast");

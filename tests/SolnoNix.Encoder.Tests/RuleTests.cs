@@ -1,0 +1,73 @@
+using SolnoNix.Encoder.Core.Broadcast;
+using SolnoNix.Encoder.Core.Hub;
+using SolnoNix.Encoder.Core.Snippet;
+using SolnoNix.Shared.ViewModels;
+using Xunit;
+
+namespace SolnoNix.Encoder.Tests;
+
+/// <summary>The rules the jobs rest on: the connection verdict, which clips a level shows, the card's status and the snippet's clip name.</summary>
+public sealed class RuleTests
+{
+    [Fact]
+    public void ConnectionCheckRanksFailuresBeforeTimings()
+    {
+        Assert.Equal(("err", (int?)null), Verdict(null, null));
+        // Two failed attempts are err even when every answer is fast.
+        Assert.Equal(("err", (int?)64), Verdict(null, null, 5, 5));
+        Assert.Equal(("warn", (int?)64), Verdict(null, 5, 5, 5));
+        Assert.Equal(("warn", (int?)64), Verdict(5, 5, 400));
+        Assert.Equal(("err", (int?)64), Verdict(310, 310, 310));
+        // The upper middle of an even count is the median: 90, under the 120 ms warning.
+        var good = ConnectionCheck.Evaluate([40, 60, 90, 200]);
+        Assert.Equal("ok", good.Severity);
+        Assert.StartsWith("Reached the server: 90 ms typical, 200 ms worst", good.Summary);
+
+        static (string, int?) Verdict(params double?[] rtt)
+        {
+            var result = ConnectionCheck.Evaluate(rtt);
+            return (result.Severity, result.RecommendedKbps);
+        }
+    }
+
+    [Fact]
+    public void SwitchLevelsWidenFromThePublishingPointToTheWholeApp()
+    {
+        HoldingClipViewModel Clip(string name, int pubPoint = 0, int sport = 0, int language = 0, int app = 1, bool test = false) =>
+            new() { Name = name, PublishingPointId = pubPoint, SportId = sport, LanguageId = language, StreamingAppId = app, IsTest = test };
+        HoldingClipViewModel[] clips =
+        [
+            Clip("own", pubPoint: 7), Clip("sport-language", sport: 2, language: 3), Clip("sport", sport: 2, language: 9),
+            Clip("other", sport: 5), Clip("other-app", pubPoint: 7, app: 4), Clip("any-app", pubPoint: 7, app: 0), Clip("test", pubPoint: 7, test: true), Clip(""),
+        ];
+        string[] At(int level, bool test = false) =>
+            ClipLogic.VisibleAt(level, clips, streamingAppId: 1, sportId: 2, languageId: 3, pubPointId: 7, test).Select(c => c.Name).ToArray();
+
+        Assert.Equal(["own", "any-app"], At(0));
+        Assert.Equal(["own", "sport-language", "any-app"], At(1));
+        Assert.Equal(["own", "sport-language", "sport", "any-app"], At(2));
+        Assert.Equal(["own", "sport-language", "sport", "other", "any-app"], At(3));
+        Assert.Equal(["own", "any-app", "test"], At(0, test: true));
+    }
+
+    [Fact]
+    public void StreamStatusFollowsRunningConnectionAndTheItemPlayed()
+    {
+        var now = DateTime.UtcNow;
+        Assert.Equal(("NOT STARTED", "err"), ClipLogic.StreamStatus(false, false, null, null, null, 0, now.AddMinutes(-5), null));
+        Assert.Equal(("SCHEDULED", "normal"), ClipLogic.StreamStatus(false, false, null, null, null, 0, now.AddHours(1), null));
+        Assert.Equal(("WAITING FOR ENCODER", "warn"), ClipLogic.StreamStatus(true, false, "live", null, null, 0, null, null));
+        Assert.Equal(("SWITCHING TO clip", "warn"), ClipLogic.StreamStatus(true, true, "live", "clip", "aac", 96000, null, null));
+        Assert.Equal(("LIVE — NO AUDIO", "warn"), ClipLogic.StreamStatus(true, true, "live", "live", null, 0, null, null));
+        Assert.Equal(("HOLDING: clip", "accent"), ClipLogic.StreamStatus(true, true, "clip", null, null, 0, null, null));
+    }
+
+    [Fact]
+    public void SnippetClipNameTakesTheInstanceNumberOnlyFromAPlainSuffix()
+    {
+        Assert.Equal("cam-bespoke2", BespokeUploader.BuildBespokeHoldingClipName("cam-2"));
+        Assert.Equal("cam-x-bespoke", BespokeUploader.BuildBespokeHoldingClipName("cam-x"));
+        Assert.Equal("-2-bespoke", BespokeUploader.BuildBespokeHoldingClipName("-2"));
+        Assert.Equal("cam--bespoke", BespokeUploader.BuildBespokeHoldingClipName("cam-"));
+    }
+}
