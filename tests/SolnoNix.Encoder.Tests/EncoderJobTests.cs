@@ -107,6 +107,26 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
     }
 
     [Fact]
+    public async Task RemoteGainCommandsApplyClampedToThisInstanceOnly()
+    {
+        var encoder = standIns.NewEncoder("gain");
+        encoder.Initialize();
+        await encoder.LoginAsync();
+        // Choosing a point other than the one selected on connect makes it the encoder's own.
+        var instance = encoder.Live.Instances.First(i => i.Instance != encoder.Live.SelectedInstance && i.Instance != "radio-1").Instance;
+        encoder.SelectInstance(instance);
+        var applied = new TaskCompletionSource();
+        encoder.Broadcast.GainsChanged += () => applied.TrySetResult();
+
+        await standIns.Host.State.SendGainAsync("radio-1", 0.1f, 0.1f, null);
+        await standIns.Host.State.SendGainAsync(instance, 9f, 0.4f, null);
+        await applied.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(BroadcastController.GainMax, encoder.Broadcast.MicGain, 3);
+        Assert.Equal(0.4f, encoder.Broadcast.CrowdGain, 3);
+    }
+
+    [Fact]
     public async Task ConnectionCheckReachesTheOriginAndReportsWhenNothingListens()
     {
         var reached = await ConnectionCheck.RunAsync(attempts: 2, host: "127.0.0.1", port: standIns.Host.RtmpPort);
