@@ -127,6 +127,20 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
     }
 
     [Fact]
+    public async Task ADevRunShowsDevBuildNeverTakesBetaAndDoesNotRestart()
+    {
+        var encoder = standIns.NewEncoder("updates");
+        string? version = null;
+        encoder.Updates.VersionTextChanged += (text, _) => version = text;
+        await encoder.Updates.CheckAsync();
+        encoder.SetInstallBetaVersions(true);
+
+        Assert.Equal("dev build", version);
+        Assert.False(encoder.InstallBetaVersions);
+        Assert.False(encoder.RestartToUpdate());
+    }
+
+    [Fact]
     public async Task ConnectionCheckReachesTheOriginAndReportsWhenNothingListens()
     {
         var reached = await ConnectionCheck.RunAsync(attempts: 2, host: "127.0.0.1", port: standIns.Host.RtmpPort);

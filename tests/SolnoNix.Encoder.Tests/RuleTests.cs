@@ -63,6 +63,24 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void AutoChannelsDropAQuietChannelOnlyAfterFiveSecondsOfSignalElsewhere()
+    {
+        var auto = new Core.Audio.AutoChannelSelector(3);
+        // -10 dB, -30 dB (inside the 25 dB window) and -40 dB (outside it).
+        double[] speech = [0.316, 0.0316, 0.01];
+        for (int i = 0; i < 4; i++) auto.Observe(speech, 1);
+        Assert.Equal(3, auto.ActiveCount);
+        // A silent bus is no evidence against any channel.
+        for (int i = 0; i < 10; i++) auto.Observe([0, 0, 0], 1);
+        Assert.True(auto.IsActive(2));
+        auto.Observe(speech, 1);
+        Assert.Equal([true, true, false], Enumerable.Range(0, 3).Select(auto.IsActive));
+        // Any signal brings it back at once.
+        auto.Observe([0.316, 0, 0.1], 0.1);
+        Assert.True(auto.IsActive(2));
+    }
+
+    [Fact]
     public void SnippetClipNameTakesTheInstanceNumberOnlyFromAPlainSuffix()
     {
         Assert.Equal("cam-bespoke2", BespokeUploader.BuildBespokeHoldingClipName("cam-2"));

@@ -3,6 +3,7 @@ using SolnoNix.Encoder.Core;
 using SolnoNix.Encoder.Core.Platform;
 using SolnoNix.Stubs.Platform;
 using SolnoNix.Stubs.Servers;
+using Velopack;
 using Xunit;
 
 namespace SolnoNix.Encoder.Tests;
@@ -16,6 +17,8 @@ public sealed class StandInsFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // As Program.Main does first, so the update manager can tell a dev run.
+        VelopackApp.Build().Run();
         var wav = Path.Combine(Root, "input.wav");
         using (var writer = new WaveFileWriter(wav, new WaveFormat(48000, 16, 1)))
             for (int i = 0; i < 48000; i++) writer.WriteSample(0.5f * MathF.Sin(i * 2 * MathF.PI * 440 / 48000));
