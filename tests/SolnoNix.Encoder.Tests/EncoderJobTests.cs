@@ -50,7 +50,7 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
     }
 
     [Fact]
-    public async Task BroadcastSendsTheInputToTheOriginAndStopEndsIt()
+    public async Task BroadcastSendsTheChosenInputToTheOriginStopEndsItAndTheNextStartRestoresIt()
     {
         var encoder = standIns.NewEncoder("broadcast");
         var status = "";
@@ -58,7 +58,11 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
         encoder.Initialize();
         await encoder.LoginAsync();
         encoder.SelectInstance(encoder.Live.Instances[0].Instance);
-        encoder.SelectInputDevice(0);
+        // The four-channel stand-in mixer, its third channel, at 128 kbps and 48 kHz.
+        encoder.SelectInputDevice(1);
+        encoder.SelectInputChannel(2);
+        encoder.Broadcast.BitRateKbps = 128;
+        encoder.Broadcast.SampleRate = 48000;
         await encoder.BroadcastAsync();
         Assert.True(encoder.Broadcast.IsBroadcasting, status);
 
@@ -76,6 +80,12 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
         Assert.True(recording?.Length > 8000, "the origin recorded no audio");
         Assert.False(encoder.Broadcast.IsBroadcasting);
         Assert.Contains("Broadcast stopped", File.ReadAllText(Path.Combine(standIns.Root, "broadcast", "logs", BroadcastLog.FileName)));
+
+        // The next start restores the input and the rates.
+        var next = standIns.NewEncoder("broadcast");
+        Assert.Equal("Stand-in mixer", next.Settings.DeviceName);
+        Assert.Equal(2, next.SelectedInputChannel);
+        Assert.Equal((128, 48000), (next.Broadcast.BitRateKbps, next.Broadcast.SampleRate));
     }
 
     [Fact]
