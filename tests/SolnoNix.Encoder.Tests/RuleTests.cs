@@ -31,6 +31,29 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void QualitySuggestionStepsDownAfterTroubleAndUpOnlyAfterALongCleanSession()
+    {
+        var t0 = DateTime.UtcNow;
+        QualitySuggestion? After(int kbps, TimeSpan length, double speed, int reconnects = 0)
+        {
+            var tracker = new SessionQualityTracker();
+            tracker.Start(t0, kbps);
+            for (int i = 0; i < reconnects; i++) tracker.OnReconnect();
+            tracker.OnProgress(t0 + length / 2, 1.0);
+            tracker.OnProgress(t0 + length, speed);
+            return tracker.Evaluate();
+        }
+
+        Assert.Equal(64, After(96, TimeSpan.FromMinutes(5), 1.0, reconnects: 1)?.NewKbps);
+        var lowest = After(64, TimeSpan.FromMinutes(5), 0.5);
+        Assert.NotNull(lowest);
+        Assert.Null(lowest.NewKbps);
+        Assert.Equal(128, After(96, TimeSpan.FromMinutes(3), 1.0)?.NewKbps);
+        Assert.Null(After(96, TimeSpan.FromMinutes(1), 1.0));
+        Assert.Null(After(160, TimeSpan.FromMinutes(3), 1.0));
+    }
+
+    [Fact]
     public void SwitchLevelsWidenFromThePublishingPointToTheWholeApp()
     {
         HoldingClipViewModel Clip(string name, int pubPoint = 0, int sport = 0, int language = 0, int app = 1, bool test = false) =>
