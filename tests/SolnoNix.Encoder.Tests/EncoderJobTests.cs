@@ -151,6 +151,27 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
     }
 
     [Fact]
+    public async Task TheWindowsViewModelAppliesASuggestionCopiesDiagnosticsAndOpensTheLogFolder()
+    {
+        var encoder = standIns.NewEncoder("window");
+        var browser = new Stubs.Platform.StubBrowserLauncher();
+        var model = new Desktop.ViewModels.MainViewModel(encoder, browser);
+        model.Activate();
+        string? copied = null;
+        model.CopyToClipboardRequested += report => copied = report;
+
+        model.Suggestion = new QualitySuggestion(64, "Try 64 kbps next time.");
+        model.ApplySuggestionCommand.Execute(null);
+        await model.CopyDiagnosticsCommand.ExecuteAsync(null);
+        model.ShowBroadcastLogCommand.Execute(null);
+
+        Assert.Null(model.Suggestion);
+        Assert.Equal(64, encoder.Broadcast.BitRateKbps);
+        Assert.Contains("Bit rate", copied);
+        Assert.Contains(encoder.Broadcast.LogFolder, File.ReadAllText(standIns.BrowserLog));
+    }
+
+    [Fact]
     public async Task ConnectionCheckReachesTheOriginAndReportsWhenNothingListens()
     {
         var reached = await ConnectionCheck.RunAsync(attempts: 2, host: "127.0.0.1", port: standIns.Host.RtmpPort);
