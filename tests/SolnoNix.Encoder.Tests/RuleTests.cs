@@ -104,6 +104,27 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void LegacyFilesMoveOrCopyOnlyWhenTheNewFileIsMissing()
+    {
+        var dir = Directory.CreateTempSubdirectory("solnonix-legacy-").FullName;
+        string Old(string name) { var path = Path.Combine(dir, "old-" + name); File.WriteAllText(path, "old"); return path; }
+        string New(string name) => Path.Combine(dir, "new", name);
+
+        var moved = Old("settings");
+        Core.Settings.LegacyFiles.MigrateIfMissing(moved, New("settings"));
+        Assert.Equal((false, "old"), (File.Exists(moved), File.ReadAllText(New("settings"))));
+
+        var copied = Old("session");
+        Core.Settings.LegacyFiles.MigrateIfMissing(copied, New("session"), keepOriginal: true);
+        Assert.True(File.Exists(copied) && File.Exists(New("session")));
+
+        var stale = Old("key");
+        File.WriteAllText(New("key"), "current");
+        Core.Settings.LegacyFiles.MigrateIfMissing(stale, New("key"));
+        Assert.Equal((true, "current"), (File.Exists(stale), File.ReadAllText(New("key"))));
+    }
+
+    [Fact]
     public void SnippetClipNameTakesTheInstanceNumberOnlyFromAPlainSuffix()
     {
         Assert.Equal("cam-bespoke2", BespokeUploader.BuildBespokeHoldingClipName("cam-2"));
