@@ -172,6 +172,27 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
     }
 
     [Fact]
+    public void TheInputPickerFiltersLoopbackAndMapsChannelChoicesOntoTheEngine()
+    {
+        var encoder = standIns.NewEncoder("input");
+        var model = new Desktop.ViewModels.MainViewModel(encoder, new Stubs.Platform.StubBrowserLauncher());
+        Assert.DoesNotContain(model.InputDevices, d => d.IsLoopback);
+
+        // A device of several inputs starts on auto; turning auto off sends the chosen input.
+        model.SelectedInputDevice = model.InputDevices.Single(d => d.Channels == 4);
+        Assert.Equal((5, -2), (model.InputChannels.Count, encoder.SelectedInputChannel));
+        model.AutoSelectInput = false;
+        model.SelectedInputChannel = model.InputChannels.Single(c => c.Label == "Input 3");
+        Assert.Equal(2, encoder.SelectedInputChannel);
+
+        model.ShowLoopbackDevices = true;
+        model.SelectedInputDevice = model.InputDevices.Single(d => d.IsLoopback);
+        // Hiding loopback devices again moves off the hidden one, to a single input, which is always mixed.
+        model.ShowLoopbackDevices = false;
+        Assert.Equal((1, -1), (model.SelectedInputDevice!.Channels, encoder.SelectedInputChannel));
+    }
+
+    [Fact]
     public async Task ConnectionCheckReachesTheOriginAndReportsWhenNothingListens()
     {
         var reached = await ConnectionCheck.RunAsync(attempts: 2, host: "127.0.0.1", port: standIns.Host.RtmpPort);
