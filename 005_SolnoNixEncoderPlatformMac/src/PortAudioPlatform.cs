@@ -13,13 +13,20 @@ public sealed unsafe class PortAudioPlatform : IAudioPlatform
     static PortAudioPlatform()
     {
         // The library is "libportaudio.2.dylib" on macOS (bundled or Homebrew) and
-        // "libportaudio.so.2" on Linux; no match falls back to the default search for "portaudio".
+        // "libportaudio.so.2" on Linux; Homebrew's folders, which the default search leaves out,
+        // come next, and no match falls back to the default search for "portaudio".
         NativeLibrary.SetDllImportResolver(typeof(PortAudioPlatform).Assembly, (name, asm, path) =>
             name == Lib && (NativeLibrary.TryLoad("libportaudio.2.dylib", asm, path, out var h)
-                            || NativeLibrary.TryLoad("libportaudio.so.2", asm, path, out h)) ? h : IntPtr.Zero);
-        // Initialised once for the process; PortAudio is never terminated, streams are closed instead.
+                            || NativeLibrary.TryLoad("libportaudio.so.2", asm, path, out h)
+                            || NativeLibrary.TryLoad("/opt/homebrew/lib/libportaudio.2.dylib", out h)
+                            || NativeLibrary.TryLoad("/usr/local/lib/libportaudio.2.dylib", out h)) ? h : IntPtr.Zero);
+        // Initialised for the process; streams are closed rather than PortAudio terminated, except
+        // to refresh its device list while no stream is open (see IsDefaultOutputHeadphones).
         Check(Pa_Initialize());
     }
+
+    static readonly Lock Gate = new();
+    static int _openStreams;
 
     public IReadOnlyList<AudioInputDevice> GetInputDevices()
     {
@@ -43,6 +50,16 @@ public sealed unsafe class PortAudioPlatform : IAudioPlatform
     /// <summary>Heuristic: the default output device's name suggests headphones.</summary>
     public bool IsDefaultOutputHeadphones()
     {
+        lock (Gate)
+        {
+            // PortAudio keeps the devices it found at Pa_Initialize, so it is started again to see
+            // headphones plugged in or out since; only while no stream is open, as that ends them.
+            if (_openStreams == 0)
+            {
+                Pa_Terminate();
+                Check(Pa_Initialize());
+            }
+        }
         var def = Pa_GetDefaultOutputDevice();
         if (def < 0) return false; // paNoDevice
         var name = Marshal.PtrToStringUTF8(Pa_GetDeviceInfo(def)->Name) ?? "";
@@ -51,8 +68,8 @@ public sealed unsafe class PortAudioPlatform : IAudioPlatform
 
     /// <summary>
     /// Captures one input device with all its channels and delivers mono PCM16 at the requested
-    /// rate (see <see cref="MonoDownmix"/>). PortAudio does not resample, so a rate the device
-    /// can't run at fails in Start.
+    /// rate (see <see cref="MonoDownmix"/>); PortAudio's Core Audio backend converts the device's
+    /// rate. The mixed choice opens only inputs 1 and 2, as the window labels it.
     /// </summary>
     private sealed class PortAudioCapture : IAudioCapture
     {
@@ -69,6 +86,7 @@ public sealed unsafe class PortAudioPlatform : IAudioPlatform
         {
             Stop();
             _channels = Math.Max(1, Pa_GetDeviceInfo(deviceId)->MaxInputChannels);
+            if (channel == IAudioCapture.AllChannels) _channels = Math.Min(_channels, 2);
             _mix = new MonoDownmix(_channels, channel, sampleRate);
             var input = new PaStreamParameters
             {
@@ -139,13 +157,17 @@ public sealed unsafe class PortAudioPlatform : IAudioPlatform
     static IntPtr Open(PaStreamParameters* input, PaStreamParameters* output, int sampleRate, PaCallback callback)
     {
         IntPtr stream;
-        Check(Pa_OpenStream(&stream, input, output, sampleRate, (nuint)(sampleRate / 20), 0,
-            Marshal.GetFunctionPointerForDelegate(callback), null));
+        lock (Gate)
+        {
+            Check(Pa_OpenStream(&stream, input, output, sampleRate, (nuint)(sampleRate / 20), 0,
+                Marshal.GetFunctionPointerForDelegate(callback), null));
+            _openStreams++;
+        }
         if (input != null)
         {
             // Capture starts straight away; a stream that can't start is closed again.
             var err = Pa_StartStream(stream);
-            if (err != 0) { Pa_CloseStream(stream); Check(err); }
+            if (err != 0) { Close(ref stream); Check(err); }
         }
         return stream;
     }
@@ -155,7 +177,11 @@ public sealed unsafe class PortAudioPlatform : IAudioPlatform
         if (stream == IntPtr.Zero) return;
         // Stopping waits for the pending callback, so no buffer is delivered after Close.
         Pa_StopStream(stream);
-        Pa_CloseStream(stream);
+        lock (Gate)
+        {
+            Pa_CloseStream(stream);
+            _openStreams--;
+        }
         stream = IntPtr.Zero;
     }
 
@@ -196,6 +222,7 @@ public sealed unsafe class PortAudioPlatform : IAudioPlatform
     }
 
     [DllImport(Lib)] static extern int Pa_Initialize();
+    [DllImport(Lib)] static extern int Pa_Terminate();
     [DllImport(Lib)] static extern IntPtr Pa_GetErrorText(int err);
     [DllImport(Lib)] static extern int Pa_GetDeviceCount();
     [DllImport(Lib)] static extern int Pa_GetDefaultInputDevice();
