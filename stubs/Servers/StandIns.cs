@@ -15,14 +15,12 @@ public sealed record StandInOptions
     public int ApiPort { get; init; } = 5080;
     public int IdentityPort { get; init; } = 5081;
     public int RtmpPort { get; init; } = 1935;
-    /// <summary>Recordings, uploads, clips and crowd beds go here.</summary>
+    /// <summary>Recordings, uploads, clips and crowd beds go here; its updates/ folder is the update feed, served as releases are put into it.</summary>
     public string DataDirectory { get; init; } = Environment.GetEnvironmentVariable("SOLNONIX_STUB_DATA")
                                                  ?? Path.Combine(Path.GetTempPath(), "solnonix-stand-ins");
     /// <summary>The test user and the publishing points; read from SettingsFile when not given.</summary>
     public StandInSettings? Settings { get; init; }
     public string SettingsFile { get; init; } = Path.Combine(AppContext.BaseDirectory, "standins.json");
-    /// <summary>The Velopack feed folder served at /updates.</summary>
-    public string UpdateFeedDirectory { get; init; } = Path.Combine(AppContext.BaseDirectory, "updates");
     public string Ffmpeg { get; init; } = "ffmpeg";
     public Action<string> Log { get; init; } = line => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {line}");
 }
@@ -94,10 +92,11 @@ public static class StandIns
         {
             FileProvider = new PhysicalFileProvider(state.CrowdBeds.ServedDirectory), RequestPath = "/files/crowdbeds",
         });
-        Directory.CreateDirectory(options.UpdateFeedDirectory);
+        string feed = Path.GetFullPath(Path.Combine(options.DataDirectory, "updates"));
+        Directory.CreateDirectory(feed);
         api.UseStaticFiles(new StaticFileOptions
         {
-            FileProvider = new PhysicalFileProvider(Path.GetFullPath(options.UpdateFeedDirectory)), RequestPath = "/updates", ServeUnknownFileTypes = true,
+            FileProvider = new PhysicalFileProvider(feed), RequestPath = "/updates", ServeUnknownFileTypes = true,
         });
         await api.StartAsync();
         state.Hub = api.Services.GetRequiredService<IHubContext<StreamHub>>();
