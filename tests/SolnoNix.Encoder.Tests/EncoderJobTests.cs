@@ -86,6 +86,16 @@ public sealed class EncoderJobTests(StandInsFixture standIns)
         Assert.Equal("Stand-in mixer", next.Settings.DeviceName);
         Assert.Equal(2, next.SelectedInputChannel);
         Assert.Equal((128, 48000), (next.Broadcast.BitRateKbps, next.Broadcast.SampleRate));
+
+        // Without ffmpeg the start fails, and the input it opened is released with it.
+        var noFfmpeg = standIns.NewEncoder("no-ffmpeg", ffmpeg: Path.Combine(standIns.Root, "no-ffmpeg"));
+        noFfmpeg.Initialize();
+        await noFfmpeg.LoginAsync();
+        noFfmpeg.SelectInstance(noFfmpeg.Live.Instances[0].Instance);
+        noFfmpeg.SelectInputDevice(0);
+        await noFfmpeg.BroadcastAsync();
+        Assert.False(noFfmpeg.Broadcast.IsBroadcasting);
+        Assert.Null(noFfmpeg.Broadcast.Graph);
     }
 
     [Fact]

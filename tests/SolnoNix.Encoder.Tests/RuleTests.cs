@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using SolnoNix.Encoder.Core.Broadcast;
 using SolnoNix.Encoder.Core.Hub;
 using SolnoNix.Encoder.Core.Snippet;
@@ -101,6 +102,39 @@ public sealed class RuleTests
         // Any signal brings it back at once.
         auto.Observe([0.316, 0, 0.1], 0.1);
         Assert.True(auto.IsActive(2));
+    }
+
+    [Fact]
+    public async Task TheAudioGraphReportsAMuteInputSurvivesAFailedStartAndACrowdSwapMidRead()
+    {
+        var capture = new FailingOnceCapture();
+        var graph = new Core.Audio.BroadcastAudioGraph(capture, 48000);
+        var buffers = 0;
+        graph.PcmAvailable += (_, _) => buffers++;
+        Assert.Throws<InvalidOperationException>(() => graph.Start(0, -1, [], 1, 1));
+        graph.Start(0, -1, [], 1, 1);
+        Assert.NotNull(graph.Health.Describe());
+        Assert.NotNull(graph.Health.Problem);
+        capture.Deliver(new byte[960]);
+        Assert.Equal(1, buffers);
+
+        // A shorter bed swapped in while the mixer reads must not leave it reading past the end.
+        var bed = new Core.Audio.CrowdBedProvider(new float[48000], 48000);
+        var clock = Stopwatch.StartNew();
+        var reading = Task.Run(() => { var buffer = new float[4800]; while (clock.ElapsedMilliseconds < 1000) bed.Read(buffer, 0, buffer.Length); });
+        float[] longBed = new float[48000], shortBed = new float[10];
+        while (!reading.IsCompleted) { bed.SetData(longBed); Thread.SpinWait(1000); bed.SetData(shortBed); Thread.SpinWait(1000); }
+        await reading;
+    }
+
+    sealed class FailingOnceCapture : Core.Platform.IAudioCapture
+    {
+        bool _failed;
+        public event Action<byte[], int>? DataAvailable;
+        public void Start(int deviceId, int channel, int sampleRate) { if (!_failed && (_failed = true)) throw new InvalidOperationException("device busy"); }
+        public void Deliver(byte[] pcm) => DataAvailable?.Invoke(pcm, pcm.Length);
+        public void Stop() { }
+        public void Dispose() { }
     }
 
     [Fact]

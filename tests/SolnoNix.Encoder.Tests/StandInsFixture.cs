@@ -30,11 +30,11 @@ public sealed class StandInsFixture : IAsyncLifetime
 
     /// <summary>An encoder as App builds it, on the stand-in platform, keeping its files under the named folder;
     /// ffmpeg is Debian's, which the desktop build links beside the program.</summary>
-    public EncoderController NewEncoder(string name)
+    public EncoderController NewEncoder(string name, string ffmpeg = "/usr/bin/ffmpeg")
     {
         var dir = Path.Combine(Root, name);
         return new EncoderController(new EncoderEndpoints(Host.ApiUrl, Host.IdentityUrl, Host.UpdateFeedUrl),
-            new EncoderPaths(Path.Combine(dir, "session"), Path.Combine(dir, "proofkey"), Path.Combine(dir, "UserSettings.json"), "/usr/bin/ffmpeg", dir),
+            new EncoderPaths(Path.Combine(dir, "session"), Path.Combine(dir, "proofkey"), Path.Combine(dir, "UserSettings.json"), ffmpeg, dir),
             new StubAudioPlatform(), new StubSecretStore(), new StubBrowserLauncher(), new InlineUi());
     }
 

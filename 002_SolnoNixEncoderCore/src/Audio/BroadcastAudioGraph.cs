@@ -134,8 +134,9 @@ public sealed class BroadcastAudioGraph : IDisposable
         // Attach before Start() so the chain and subscription are in place when
         // the very first callback arrives.
         _captureProvider.DataAvailable += OnMicData;
-        _captureProvider.Start(deviceId, channel, _sampleRate);
+        // Set before Start, so the next Stop detaches the handler even when the device fails to start.
         _capturing = true;
+        _captureProvider.Start(deviceId, channel, _sampleRate);
     }
 
     /// <summary>Swap the crowd bed audio while keeping the mic running.</summary>
@@ -237,8 +238,10 @@ public sealed class BroadcastAudioGraph : IDisposable
 
     private void MeterRawMic(byte[] buffer, int bytesRecorded)
     {
-        // With no subscriber, the per-sample pass over the raw buffer is skipped.
-        if (MicLevelUpdated == null)
+        // With no subscriber, the per-sample pass over the raw buffer is skipped. The handler is
+        // read once, so an unsubscribe from the UI meanwhile can't leave it null at the call.
+        var micLevelUpdated = MicLevelUpdated;
+        if (micLevelUpdated == null)
             return;
         int samples = bytesRecorded / 2;
         float peak = 0f;
@@ -252,7 +255,7 @@ public sealed class BroadcastAudioGraph : IDisposable
             if (a > peak) peak = a;
             sumSquares += (double)v * v;
         }
-        MicLevelUpdated((float)peak, (float)System.Math.Sqrt(sumSquares / System.Math.Max(samples, 1)));
+        micLevelUpdated((float)peak, (float)System.Math.Sqrt(sumSquares / System.Math.Max(samples, 1)));
     }
 
     /// <summary>

@@ -118,7 +118,10 @@ public sealed class CaptureHealth
     {
         using var scope = _lock.EnterScope();
         if (!_seenAny)
+        {
+            _problem = "no mic data";
             return "mic: no audio has arrived yet <-- NO MIC DATA";
+        }
 
         var now = _now();
         var elapsed = Stopwatch.GetElapsedTime(_intervalStart, now);

@@ -6,7 +6,8 @@ namespace SolnoNix.Encoder.Core.Audio;
 /// A sample provider that loops a float array of mono audio at a fixed rate.
 /// Swapping the data is done by replacing the whole array with a single volatile
 /// write – NAudio's mixer thread reads <c>_data</c> once per <see cref="Read"/>
-/// call, so an atomic swap is all that is needed.
+/// call, so an atomic swap, with Read wrapping a position left from the old array, is all
+/// that is needed.
 /// </summary>
 public sealed class CrowdBedProvider : ISampleProvider
 {
@@ -33,7 +34,9 @@ public sealed class CrowdBedProvider : ISampleProvider
     public int Read(float[] buffer, int offset, int count)
     {
         var d = _data;
-        int p = _pos;
+        // A SetData during the previous Read can leave that Read's position, from the old array,
+        // over the reset, so it is wrapped onto the array in hand.
+        int p = _pos % d.Length;
         for (int i = 0; i < count; i++)
         {
             // Reads from the local copy d, so a swap mid-call cannot change the array length under

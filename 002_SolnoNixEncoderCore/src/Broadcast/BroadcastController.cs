@@ -96,9 +96,11 @@ public sealed class BroadcastController
         _publisher.StartFailed += () =>
         {
             // StopBroadcast never runs for a broadcast that failed to start, so the monitors are
-            // stopped here.
+            // stopped and the audio graph, whose capture is already running, released here.
             _network.Stop();
             _system.Stop();
+            _graph?.Dispose();
+            _graph = null;
             _log.End("Broadcast could not start: ffmpeg was not found");
             _broadcasting = false;
             Changed?.Invoke();
