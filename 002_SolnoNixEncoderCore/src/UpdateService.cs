@@ -163,9 +163,9 @@ public sealed class UpdateService
             // NotifyBusy cancels through this source, so it must be set before the download starts
             // and cleared afterward; a cancel arriving after the finally finds null and does
             // nothing.
-            _downloadCts = new CancellationTokenSource();
-            try { await chosen.DownloadUpdatesAsync(updates, null, _downloadCts.Token); }
-            finally { _downloadCts.Dispose(); _downloadCts = null; }
+            var cts = _downloadCts = new CancellationTokenSource();
+            try { await chosen.DownloadUpdatesAsync(updates, null, cts.Token); }
+            finally { cts.Dispose(); if (_downloadCts == cts) _downloadCts = null; }
             // Applied on exit (ApplyOnExit) rather than now.
             _applyManager = chosen;
             _pendingUpdate = updates.TargetFullRelease;

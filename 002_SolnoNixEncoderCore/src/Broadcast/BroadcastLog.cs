@@ -70,6 +70,8 @@ public sealed partial class BroadcastLog : IDisposable
             }
             catch
             {
+                // Disposing closes the file even when its flush fails.
+                try { _writer?.Dispose(); } catch { }
                 _writer = null;   // forensics are best-effort; never fail a broadcast over them
             }
         }

@@ -38,7 +38,7 @@ public sealed class LiveControlService
     private const int SportLanguageLevel = 1;
     private int _switchLevel = SportLanguageLevel;
 
-    public bool IsConnected => _streamHub != null;
+    public bool IsConnected => _streamHub?.IsConnected == true;
     public string? SelectedInstance { get; private set; }
     public IReadOnlyList<InstanceOption> Instances { get; private set; }
     public bool StartingInstance { get; private set; }
