@@ -70,8 +70,8 @@ public sealed class WindowsAudioPlatform : IAudioPlatform
     {
         try
         {
-            var e = new MMDeviceEnumerator();
-            var ep = e.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            using var e = new MMDeviceEnumerator();
+            using var ep = e.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             bool byType;
             try
             {
