@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using SolnoNix.Encoder.Core.Broadcast;
 using SolnoNix.Encoder.Core.Platform;
 
 namespace SolnoNix.Encoder.Core.Audio;
@@ -51,7 +52,7 @@ public sealed class BroadcastAudioGraph : IDisposable
     /// </summary>
     private float[] _mix;
 
-    public BroadcastAudioGraph(IAudioCapture capture, int sampleRate = 44100)
+    public BroadcastAudioGraph(IAudioCapture capture, int sampleRate = AudioQuality.DefaultSampleRate)
     {
         _captureProvider = capture;
         _sampleRate = sampleRate;
@@ -255,7 +256,7 @@ public sealed class BroadcastAudioGraph : IDisposable
             if (a > peak) peak = a;
             sumSquares += (double)v * v;
         }
-        micLevelUpdated((float)peak, (float)System.Math.Sqrt(sumSquares / System.Math.Max(samples, 1)));
+        micLevelUpdated(peak, (float)System.Math.Sqrt(sumSquares / System.Math.Max(samples, 1)));
     }
 
     /// <summary>
@@ -303,7 +304,7 @@ public sealed class BroadcastAudioGraph : IDisposable
     /// Stereo files are mixed down with weights 0.5/0.5; non-matching
     /// sample rates are resampled.  Loads the whole clip into memory.
     /// </summary>
-    public static float[] LoadCrowdBed(string path, int targetRate = 44100)
+    public static float[] LoadCrowdBed(string path, int targetRate = AudioQuality.DefaultSampleRate)
     {
         using var reader = new WaveFileReader(path);
         ISampleProvider src = reader.ToSampleProvider();

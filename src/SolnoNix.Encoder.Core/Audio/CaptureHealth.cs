@@ -102,9 +102,9 @@ public sealed class CaptureHealth
         var now = _now();
         lock (_lock)
         {
-            var handler = Stopwatch.GetElapsedTime(_handlerStart, now).TotalMilliseconds;
-            if (handler > _maxHandlerMs)
-                _maxHandlerMs = handler;
+            var handlerMs = Stopwatch.GetElapsedTime(_handlerStart, now).TotalMilliseconds;
+            if (handlerMs > _maxHandlerMs)
+                _maxHandlerMs = handlerMs;
         }
     }
 
@@ -138,28 +138,28 @@ public sealed class CaptureHealth
         var problems = new List<string>();
         // The first list carries the detailed log wording; this second list holds the short
         // wording kept in Problem.
-        var problems2 = new List<string>();
+        var shortProblems = new List<string>();
         if (!starting)
         {
             if (Math.Abs(rate - _nominalRate) > _nominalRate * RateTolerance)
             {
                 problems.Add("MIC RATE OFF: audio is being lost or delivered slowly");
-                problems2.Add("mic rate off");
+                shortProblems.Add("mic rate off");
             }
             if (_longGaps > 0)
             {
                 problems.Add("CAPTURE STALLED");
-                problems2.Add("mic capture stalled");
+                shortProblems.Add("mic capture stalled");
             }
             if (_maxHandlerMs >= LongGap.TotalMilliseconds)
             {
                 problems.Add("WRITE BLOCKED: waiting on ffmpeg/network");
-                problems2.Add("audio blocked on network");
+                shortProblems.Add("audio blocked on network");
             }
         }
         // During start-up grace, Problem is always cleared, so earlier findings do not persist.
-        _problem = problems2.Count > 0
-            ? string.Join("; ", problems2)
+        _problem = shortProblems.Count > 0
+            ? string.Join("; ", shortProblems)
             : null;
 
         var line = $"mic: {rate:0} Hz (nominal {_nominalRate}), " +

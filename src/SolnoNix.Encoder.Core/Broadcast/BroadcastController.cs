@@ -338,7 +338,7 @@ public sealed class BroadcastController
             $"Bit rate:      {BitRateKbps} kbps",
             $"Live control:  {(_live.IsConnected ? "connected" : "not connected")}",
             "Diagnostics:   " + (DetailedDiagnostics ? "detailed (includes a scan of busy programs and the Wi-Fi signal)" : "basic"),
-            $"Speed 1.00x is healthy; under {0.90:0.00}x the connection is not keeping up in real time and audio will drop out.",
+            $"Speed 1.00x is healthy; under {StreamStats.SlowSpeed:0.00}x the connection is not keeping up in real time and audio will drop out.",
         });
 
         _graph = new BroadcastAudioGraph(_audio.CreateCapture(), SampleRate);
@@ -415,8 +415,8 @@ public sealed class BroadcastController
         // The string "N/A" and an empty speed both count as unknown rather than as a parse
         // failure.
         double? speed = string.IsNullOrEmpty(p.Speed) || p.Speed == "N/A" ? null : StreamStats.ParseSpeedFactor(p.Speed);
-        double? recent = p.OutTimeUs is { } out_time
-            ? _speedWindow.Add(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency, out_time)
+        double? recent = p.OutTimeUs is { } outTimeUs
+            ? _speedWindow.Add(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency, outTimeUs)
             : null;
         var speedFactor = recent ?? speed;               // the recent window when there is one, else ffmpeg's own figure
         // For the first 10 seconds of the ffmpeg process, speed readings are not treated as
@@ -459,8 +459,8 @@ public sealed class BroadcastController
         yield return _resources.Describe(_publisher.ProcessId);
 
         // The audio graph's health, when it has something to report.
-        if (_graph?.Health.Describe() is { } gen)
-            yield return gen;
+        if (_graph?.Health.Describe() is { } health)
+            yield return health;
 
         // Gains, peaks and the loaded crowd bed.
         yield return $"levels: mic gain {_micGain:0.00}, crowd gain {_crowdGain:0.00}, mic peak {_micPeakDb:0} dB, output peak {_meterPeakDb:0} dB, crowd bed {(CrowdBedName ?? "None")}";

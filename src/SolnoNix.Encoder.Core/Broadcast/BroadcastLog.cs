@@ -133,7 +133,7 @@ public sealed partial class BroadcastLog : IDisposable
             if (_lines >= MaxLines) return;
             _lines++;
 
-            string nowPart = recentSpeed is { } now2 ? $" now={now2:0.00}x" : "";
+            string nowPart = recentSpeed is { } recent ? $" now={recent:0.00}x" : "";
             WriteLineLocked($"progress bitrate={bitrate ?? "?"} speed={speed ?? "?"}{nowPart} sent={StreamStats.FormatBytes(totalSize)}{marker}");
 
             // Detail lines ride along with the progress line - the same ffmpeg tick, the same cadence.

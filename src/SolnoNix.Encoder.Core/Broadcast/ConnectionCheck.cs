@@ -4,7 +4,7 @@ using System.Net.Sockets;
 
 namespace SolnoNix.Encoder.Core.Broadcast;
 
-/// <summary>Broadcaster tool #2: a pre-flight "can you hold the link?" check.</summary>
+/// <summary>A pre-flight "can you hold the link?" check.</summary>
 /// <param name="Summary">A plain-English result to show the operator.</param>
 /// <param name="Severity">ok / warn / err.</param>
 /// <param name="RecommendedKbps">The most forgiving preset this connection supports, when warned.</param>

@@ -1,3 +1,6 @@
+using SolnoNix.Encoder.Core.Broadcast;
+using SolnoNix.Encoder.Core.Platform;
+
 namespace SolnoNix.Encoder.Core.Settings;
 
 public class UserSettings
@@ -10,12 +13,12 @@ public class UserSettings
     /// </summary>
     public int SnippetMaxRecordingSeconds { get; set; } = 300;
 
-    public int InputChannel { get; set; } = -2;
+    public int InputChannel { get; set; } = IAudioCapture.AutoChannels;
 
     public int DeviceId { get; set; }
     public string? DeviceName { get; set; }
     public int BitDepth { get; set; }
-    public int BitRateKbps { get; set; } = 96;
+    public int BitRateKbps { get; set; } = AudioQuality.DefaultBitRateKbps;
     public int SampleRate { get; set; }
 
     /// <summary>Self-update: allow pre-release (beta) builds? null = not chosen yet.</summary>

@@ -32,7 +32,7 @@ public sealed class SnippetController
     private MemoryStream? _snippetPcm;
     private string? _snippetTargetClip;
     private byte[]? _snippetRecordedPcm;
-    private int _snippetSampleRate = 44100;
+    private int _snippetSampleRate = AudioQuality.DefaultSampleRate;
     private bool _snippetLiveRecoveryIssued;
     // True once the stream has been seen on the "live" item during this snippet - only then is a later non-"live"
     // item read as someone else having switched the stream.
