@@ -27,11 +27,9 @@ public sealed class WindowsAudioPlatform : IAudioPlatform
         }
         // surface the default communications microphone first
         var def = DefaultCaptureName();
-        var sorted = new List<AudioInputDevice>();
         // OrderBy is stable, so apart from the default mic moving to the front the device order
         // and WaveIn indices stay as enumerated.
-        sorted.AddRange(list.OrderBy(d => def != null && def.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase) ? 0 : 1));
-        return sorted;
+        return list.OrderBy(d => def != null && def.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase) ? 0 : 1).ToList();
     }
 
     static List<(string Name, int Rate)> EndpointSampleRates()
@@ -110,11 +108,11 @@ public sealed class WindowsAudioPlatform : IAudioPlatform
             var deviceChannels = Math.Max(1, WaveInEvent.GetCapabilities(deviceId).Channels);
             // Auto selection only makes sense with more than one channel; a mono device falls back
             // to plain capture.
-            var auto = channel == -2 && deviceChannels > 1;
+            var auto = channel == IAudioCapture.AutoChannels && deviceChannels > 1;
             // Averaging (-1) records a single channel so the driver does the downmix; mono devices
             // also record one channel.
-            _channels = (channel == -1
-                         || (channel == -2 && !auto)
+            _channels = (channel == IAudioCapture.AllChannels
+                         || (channel == IAudioCapture.AutoChannels && !auto)
                          || deviceChannels == 1)
                 ? 1 : deviceChannels;
             // Negative modes clamp to 0 and out-of-range indices to the last channel, e.g. index 5

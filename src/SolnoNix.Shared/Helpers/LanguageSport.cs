@@ -26,7 +26,7 @@ public readonly record struct LanguageSport(int LanguageId, int SportId)
     /// <summary>
     /// Composite key (<c>LanguageId * KeyMultiplier + SportId</c>).
     /// </summary>
-    public long Key => (long)LanguageId * KeyMultiplier + SportId;
+    public long Key => LanguageId * KeyMultiplier + SportId;
 
     /// <summary>
     /// Same "{LanguageId}:{SportId}" form that TryParse reads, so a formatted token always parses

@@ -42,7 +42,7 @@ public class StreamChangeViewModel
     public string? App { get; set; }
 
     /// <summary>True when the server holds captured probe audio for this row (64-bit PCM
-    /// fragments uploaded by the smf.exe probe — PA-74 step 3; the windowed logdata endpoint
+    /// fragments uploaded by the smf.exe probe — PA-74; the windowed logdata endpoint
     /// decodes them into a waveform, null until a fragment lands).</summary>
     public bool HasLog { get; set; }
 }

@@ -70,7 +70,7 @@ public sealed class CrowdBedAdminClient
     /// Create a bed, PUT the audio to storage, confirm. If the PUT or the confirm fails the created row
     /// is deleted before the error surfaces, so the list never accumulates rows that can't be played.
     /// </summary>
-    public async Task<CrowdBedAdminViewModel> CreateAsync(CrowdBedCreateRequest request, Stream @file, CancellationToken token = default)
+    public async Task<CrowdBedAdminViewModel> CreateAsync(CrowdBedCreateRequest request, Stream file, CancellationToken token = default)
     {
         using HttpResponseMessage created = await _api.PostAsJsonAsync(Url, request, Json, token);
         await EnsureSuccessAsync(created);
@@ -80,7 +80,7 @@ public sealed class CrowdBedAdminClient
         // From here on the row exists on the server, so any failure must remove it.
         try
         {
-            await PutAsync(upload, request.FileName, @file, token);
+            await PutAsync(upload, request.FileName, file, token);
             return await ConfirmAsync(upload.Id, token);
         }
         catch
@@ -96,7 +96,7 @@ public sealed class CrowdBedAdminClient
     /// Upload a new file under the same id. Same PUT-then-confirm shape as
     /// <see cref="CreateAsync"/>, but nothing is deleted on failure.
     /// </summary>
-    public async Task<CrowdBedAdminViewModel> ReplaceAsync(int id, string fileName, Stream @file, CancellationToken token = default)
+    public async Task<CrowdBedAdminViewModel> ReplaceAsync(int id, string fileName, Stream file, CancellationToken token = default)
     {
         using HttpResponseMessage replaced = await _api.PostAsJsonAsync(
             $"{Url}/{id}/replace", new CrowdBedReplaceRequest { FileName = fileName }, Json, token);
@@ -106,7 +106,7 @@ public sealed class CrowdBedAdminClient
 
         // No rollback here: the bed already existed before this call, so deleting it would lose
         // it.
-        await PutAsync(upload, fileName, @file, token);
+        await PutAsync(upload, fileName, file, token);
         // Confirms by the caller's id, not upload.Id.
         return await ConfirmAsync(id, token);
     }
@@ -166,9 +166,9 @@ public sealed class CrowdBedAdminClient
     /// <summary>
     /// The PUT of the file to the upload URL, with its Content-Type and the headers the server asked for.
     /// </summary>
-    private async Task PutAsync(CrowdBedUploadResponse upload, string fileName, Stream @file, CancellationToken token)
+    private async Task PutAsync(CrowdBedUploadResponse upload, string fileName, Stream file, CancellationToken token)
     {
-        using StreamContent content = new(@file);
+        using StreamContent content = new(file);
         // Anything that is not .mp3 is sent as audio/wav, matched case-insensitively.
         content.Headers.ContentType = new MediaTypeHeaderValue(
             Path.GetExtension(fileName).Equals(".mp3", System.StringComparison.OrdinalIgnoreCase) ? "audio/mpeg" : "audio/wav");
