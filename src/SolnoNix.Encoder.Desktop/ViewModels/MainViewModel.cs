@@ -342,8 +342,8 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnAutoSelectInputChanged(bool value) => PushInputChannel();
 
     /// <summary>Channel values the engine takes besides a single input's index.</summary>
-    private const int ChannelMixed = -1;
-    private const int ChannelAuto = -2;
+    private const int ChannelMixed = IAudioCapture.AllChannels;
+    private const int ChannelAuto = IAudioCapture.AutoChannels;
 
     /// <summary>
     /// Maps the UI onto the engine's channel value. Example: a 4-input device with auto off and
@@ -762,7 +762,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private async Task<string> BuildDiagnosticsAsync()
     {
-        var u = _encoder.Updates;
+        var updates = _encoder.Updates;
         var sb = new StringBuilder();
         sb.AppendLine("Northwind Broadcast Encoder diagnostics");
         // A null value prints as nothing after the colon, so a missing setting still gets its
@@ -772,14 +772,14 @@ public sealed partial class MainViewModel : ObservableObject
         line("Time", DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz"));
         // A build not installed by the updater is reported as a dev build instead of a version
         // number.
-        line("Version", u.IsInstalled ? $"v{u.CurrentVersionText}" : "dev build (not installed by the updater, so it will not update)");
-        if (u.UpdatedFromVersionText is not null)
+        line("Version", updates.IsInstalled ? $"v{updates.CurrentVersionText}" : "dev build (not installed by the updater, so it will not update)");
+        if (updates.UpdatedFromVersionText is not null)
         {
-            line("Updated from", $"v{u.UpdatedFromVersionText}");
+            line("Updated from", $"v{updates.UpdatedFromVersionText}");
         }
-        line("Update ready", u.PendingVersionText is { } pending ? $"v{pending}" : "none");
-        line("Update feed", u.FeedUrl);
-        line("Last update error", u.LastError ?? "none");
+        line("Update ready", updates.PendingVersionText is { } pending ? $"v{pending}" : "none");
+        line("Update feed", updates.FeedUrl);
+        line("Last update error", updates.LastError ?? "none");
         line("App location", AppContext.BaseDirectory);
         line("OS", $"{System.Runtime.InteropServices.RuntimeInformation.OSDescription} ({System.Runtime.InteropServices.RuntimeInformation.OSArchitecture}); app built for {System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture}");
         line(".NET", System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription);
@@ -835,7 +835,7 @@ public sealed partial class MainViewModel : ObservableObject
         // the other two from the data folder.
         section("Update log", Path.Combine(AppEnvironment.DataDirectory, "update.log"), 10, sb);
         section("Crash log", Path.Combine(AppEnvironment.DataDirectory, "crash.log"), 15, sb);
-        section("Broadcast log", Path.Combine(_encoder.Broadcast.LogFolder, "broadcast.log"), 40, sb);
+        section("Broadcast log", Path.Combine(_encoder.Broadcast.LogFolder, BroadcastLog.FileName), 40, sb);
 
         return sb.ToString();
     }
@@ -898,11 +898,11 @@ public sealed partial class MainViewModel : ObservableObject
 
     // ---- sliders ----------------------------------------------------------
 
-    public double GainMin => 0.0;
+    public double GainMin => BroadcastController.GainMin;
     /// <summary>
     /// The range both gain sliders offer; the engine receives values in this range as floats.
     /// </summary>
-    public double GainMax => 1.5;
+    public double GainMax => BroadcastController.GainMax;
 
     [ObservableProperty] private double _micGain;
     [ObservableProperty] private double _crowdGain;
